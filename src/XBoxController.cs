@@ -165,6 +165,9 @@ namespace Lib.XBoxController
                     {
                         if (m_XBoxController != null && m_XBoxController.IsConnected)
                         {
+                            // Получить текущее состояние
+                            m_CurrentState = m_XBoxController.GetState();
+
                             // Подключение было или появилось
                             if (OldState == null)
                             {
@@ -173,9 +176,6 @@ namespace Lib.XBoxController
                                 // reported as changes on the first new packet.
                                 OldState = new State();
                             }
-
-                            // Получить текущее состояние
-                            m_CurrentState = m_XBoxController.GetState();
 
                             // Была ли смена пакета?
                             if (OldState.Value.PacketNumber != m_CurrentState.PacketNumber)
@@ -256,11 +256,11 @@ namespace Lib.XBoxController
                             if (IsConnected)
                             {
                                 IsConnected = false;
-                                m_eIsConnected.RaiseEvent(this, IsConnected);
 
                                 // Clearing the baseline makes the next connection compare against
                                 // a fresh default State.
                                 OldState = null;
+                                m_eIsConnected.RaiseEvent(this, IsConnected);
                             }
 
                             // Попытка переподключения
@@ -290,8 +290,14 @@ namespace Lib.XBoxController
                     catch (Exception e)
                     {
                         Logger.Error(m_LogType, "", e);
-                        // Other errors are logged and polling continues with the next pass, with
-                        // no delay before it.
+                        // Other errors are logged; the state read becomes the baseline, the pass
+                        // is counted and the next one waits, so the failure is not repeated at once.
+                        if (OldState != null)
+                        {
+                            OldState = m_CurrentState;
+                        }
+                        Counter++;
+                        _ = m_ARE.WaitOne(20);
                         continue;
                     }
                 }
@@ -360,7 +366,7 @@ namespace Lib.XBoxController
 
         #region IDisposable Support
         /// <summary>
-        /// Only the polling loop reads this; setting it ends the loop after the current wait.
+        /// Only the polling loop reads this; setting it and signalling the wait ends the loop.
         /// </summary>
         private bool disposedValue;
         protected virtual void Dispose(bool disposing)
@@ -375,6 +381,9 @@ namespace Lib.XBoxController
                 }
 
                 disposedValue = true;
+
+                // Wakes the polling loop from its wait, so it ends now.
+                _ = m_ARE.Set();
             }
         }
 
