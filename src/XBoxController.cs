@@ -181,10 +181,10 @@ namespace Lib.XBoxController
                             if (OldState.Value.PacketNumber != m_CurrentState.PacketNumber)
                             {
                                 // Перебрать все возможные кнопки 
-                                foreach (GamepadButtonFlags One in Enum.GetValues(typeof(GamepadButtonFlags)))
+                                foreach (GamepadButtonFlags Button in Enum.GetValues(typeof(GamepadButtonFlags)))
                                 {
                                     // Проверить ситуацию возможных переходов
-                                    CheckGamepadButton(OldState.Value.Gamepad.Buttons, m_CurrentState.Gamepad.Buttons, One);
+                                    CheckGamepadButton(OldState.Value.Gamepad.Buttons, m_CurrentState.Gamepad.Buttons, Button);
                                 }
 
                                 // Проверить ситуацию левого тригера

@@ -124,7 +124,7 @@ namespace Tests
     {
         public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> _TestCases) where TTestCase : ITestCase
         {
-            return _TestCases.OrderBy(One => One.TestMethod.Method.Name, StringComparer.Ordinal);
+            return _TestCases.OrderBy(TestCase => TestCase.TestMethod.Method.Name, StringComparer.Ordinal);
         }
     }
 }

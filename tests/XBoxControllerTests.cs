@@ -26,7 +26,7 @@ namespace Tests
 
         private int Count(string _Name)
         {
-            return m_Pad.Events.Count(One => One.Name == _Name);
+            return m_Pad.Events.Count(Event => Event.Name == _Name);
         }
 
         [Fact]

@@ -29,7 +29,7 @@ namespace Lib.Framework.Events
 
             var Tasks = Subscribers.GetInvocationList()
                 .Cast<SyncEvent<TSender, TArg>.EventDelegate>()
-                .Select(One => Task.Run(() => One(_Sender, _Arg)))
+                .Select(Subscriber => Task.Run(() => Subscriber(_Sender, _Arg)))
                 .ToArray();
 
             // Waits for all tasks, then throws the first subscriber's exception
