@@ -208,8 +208,8 @@ namespace Lib.XBoxController
                                     // = -5000, Y = 12000 is reported as X = 0, Y = 12000.
                                     m_eLeftThumbChanged.RaiseEvent(this, new ThumbPosition()
                                     {
-                                        X = Math.Abs((int)m_CurrentState.Gamepad.LeftThumbX) < 7849 ? (short)0 : m_CurrentState.Gamepad.LeftThumbX,
-                                        Y = Math.Abs((int)m_CurrentState.Gamepad.LeftThumbY) < 7849 ? (short)0 : m_CurrentState.Gamepad.LeftThumbY
+                                        X = Math.Abs((int)m_CurrentState.Gamepad.LeftThumbX) < Gamepad.LeftThumbDeadZone ? (short)0 : m_CurrentState.Gamepad.LeftThumbX,
+                                        Y = Math.Abs((int)m_CurrentState.Gamepad.LeftThumbY) < Gamepad.LeftThumbDeadZone ? (short)0 : m_CurrentState.Gamepad.LeftThumbY
                                     });
                                 }
 
@@ -221,8 +221,8 @@ namespace Lib.XBoxController
                                     // 8000 is reported as 0 and 9000 is passed through.
                                     m_eRightThumbChanged.RaiseEvent(this, new ThumbPosition()
                                     {
-                                        X = Math.Abs((int)m_CurrentState.Gamepad.RightThumbX) < 8689 ? (short)0 : m_CurrentState.Gamepad.RightThumbX,
-                                        Y = Math.Abs((int)m_CurrentState.Gamepad.RightThumbY) < 8689 ? (short)0 : m_CurrentState.Gamepad.RightThumbY
+                                        X = Math.Abs((int)m_CurrentState.Gamepad.RightThumbX) < Gamepad.RightThumbDeadZone ? (short)0 : m_CurrentState.Gamepad.RightThumbX,
+                                        Y = Math.Abs((int)m_CurrentState.Gamepad.RightThumbY) < Gamepad.RightThumbDeadZone ? (short)0 : m_CurrentState.Gamepad.RightThumbY
                                     });
                                 }
 

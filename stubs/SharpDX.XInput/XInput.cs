@@ -51,6 +51,12 @@ namespace SharpDX.XInput
     /// </summary>
     public struct Gamepad
     {
+        /// <summary>
+        /// Stick values nearer the centre than this are taken as rest
+        /// </summary>
+        public const short LeftThumbDeadZone = 7849;
+        public const short RightThumbDeadZone = 8689;
+
         public GamepadButtonFlags Buttons;
         public byte LeftTrigger;
         public byte RightTrigger;
