@@ -10,8 +10,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// One test a job of XBoxController.Instance, in the order of their names: the instance is one
-    /// per process and Dispose ends it for good, so it comes last; Job1 connects the pad that the
+    /// Tests of XBoxController.Instance, run in the order of their names: the instance is one
+    /// per process and Dispose ends it for good, so it comes last; Test1 connects the pad that the
     /// later ones use.
     /// </summary>
     [TestCaseOrderer("Tests.ByName", "Tests")]
@@ -30,7 +30,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job1_Connection()
+        public void Test1_Connection()
         {
             Assert.True(m_Pad.WaitFor(() => m_Pad.Events.Count > 0, 3));
             Assert.Equal(("Connected", (object)false), m_Pad.Events[0]);
@@ -51,7 +51,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job2_Buttons()
+        public void Test2_Buttons()
         {
             int Presses = 0;
             SyncEvent<XBoxController, GamepadButtonFlags>.EventDelegate Counter = (_Sender, _Button) => Interlocked.Increment(ref Presses);
@@ -77,7 +77,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job3_Triggers()
+        public void Test3_Triggers()
         {
             m_Pad.Send("None 0 0 0 0 0 0");
             m_Pad.Clear();
@@ -88,7 +88,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job4_ThumbDeadZones()
+        public void Test4_ThumbDeadZones()
         {
             m_Pad.Send("None 0 0 -5000 12000 8000 0");
             Assert.True(m_Pad.WaitFor("LeftThumb", new ThumbPosition() { X = 0, Y = 12000 }));
@@ -99,7 +99,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job5_Battery()
+        public void Test5_Battery()
         {
             m_Pad.Send("None 0 0 0 0 0 0\nWired Medium");
             var Expected = new BatteryInformation() { BatteryType = BatteryType.Wired, BatteryLevel = BatteryLevel.Medium };
@@ -107,7 +107,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job6_GamePadState()
+        public void Test6_GamePadState()
         {
             m_Pad.Send("X,LeftShoulder 1 2 3 4 5 6");
             var Expected = new Gamepad()
@@ -124,7 +124,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job7_SubscriberErrorIsLogged()
+        public void Test7_SubscriberErrorIsLogged()
         {
             string Message = "subscriber failed " + Guid.NewGuid();
             SyncEvent<XBoxController, GamepadButtonFlags>.EventDelegate Thrower = (_Sender, _Button) =>
@@ -152,7 +152,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job8_Dispose()
+        public void Test8_Dispose()
         {
             m_Pad.Send("None 0 0 0 0 0 0");
             string Index = XBoxController.Instance.Index.ToString();
